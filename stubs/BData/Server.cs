@@ -54,14 +54,16 @@ namespace BData.Server
 
 		public Portal Start(string name, string host, int port)
 		{
-			lock (started) started[name + "@" + host + ":" + port] = this;
+			lock (started) started[Key(name, host, port)] = this;
 			return this;
 		}
 
 		internal static Portal Find(string name, string host, int port)
 		{
-			lock (started) return started.TryGetValue(name + "@" + host + ":" + port, out var portal) ? portal : null;
+			lock (started) return started.TryGetValue(Key(name, host, port), out var portal) ? portal : null;
 		}
+
+		static string Key(string name, string host, int port) { return name + "@" + host + ":" + port; }
 
 		internal static T Copy<T>(T table, IEnumerable<DataRow> rows) where T : DataTable
 		{
