@@ -1,4 +1,4 @@
-#:project ../src/C_/OpcDaWriter/OpcDaWriter.csproj
+#:project ../src/OpcDaWriter/OpcDaWriter.csproj
 // The OPC DA writer's part: a stand-in B.Data portal with a few datapoints, then the connector's lookups and reads.
 using System;
 using BData.Configurations;
