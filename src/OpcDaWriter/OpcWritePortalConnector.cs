@@ -64,11 +64,11 @@ namespace OpcWritePortalConnector
 		public OpcWritePortalConnector()
 		{
 			globalSession = GlobalSinglePortalConnection.CreateClientSession();
-			globalSession.RemotingException += new EventHandler<RemotingLib.ClientEventArgs.CallException>((new GlobalRemotingHandler()).OnRemotingCallException);
+			globalSession.RemotingException += new GlobalRemotingHandler().OnRemotingCallException;
 		}
 		public Int64 GetNodeIDforRelationDp(Int64 id)
 		{
-			DataTable _data = (DataTable)globalSession.Domain.SelectNodeRelationOverParentID(id);
+			DataTable _data = globalSession.Domain.SelectNodeRelationOverParentID(id);
 			if (null != _data)
 			{
 				if (_data.Rows.Count > 0)
@@ -273,13 +273,9 @@ namespace OpcWritePortalConnector
         {
             if (Debugger.IsAttached) Console.WriteLine("DBG:  GlobalSinglePortalConnection_PrepareConnect");
 
-            string name = KernelConfiguration.Instance.portalName.Value;
-            string host = KernelConfiguration.Instance.portalHost.Value;
-            int port = KernelConfiguration.Instance.portalPort.Value;
-
-            e.Name = name;
-            e.Host = host;
-            e.Port = port;
+            e.Name = KernelConfiguration.Instance.portalName.Value;
+            e.Host = KernelConfiguration.Instance.portalHost.Value;
+            e.Port = KernelConfiguration.Instance.portalPort.Value;
         }
     }
 
